@@ -179,9 +179,10 @@ public static class InstallEngine
             return "Install QuanoNix into its own folder rather than the root of a drive.";
 
         var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows).TrimEnd(Path.DirectorySeparatorChar);
-        // The separator is appended so only folders inside the Windows directory match, and a
-        // sibling such as C:\WindowsApps does not.
-        if (full.StartsWith(windows + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        // The Windows folder itself and folders inside it match. The separator is appended to the
+        // prefix so a sibling such as C:\WindowsApps does not.
+        if (string.Equals(full.TrimEnd(Path.DirectorySeparatorChar), windows, StringComparison.OrdinalIgnoreCase)
+            || full.StartsWith(windows + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             return "Install QuanoNix outside the Windows folder.";
 
         return null;
@@ -773,12 +774,13 @@ public static class InstallEngine
         try
         {
             // A null destination with the delay flag queues each entry for deletion at the next
-            // restart: files, then subfolders, then the folder itself. Return values are not
-            // checked.
+            // restart: files, then subfolders deepest first, then the folder itself. Return values
+            // are not checked.
             foreach (var file in Directory.EnumerateFiles(target, "*", SearchOption.AllDirectories))
                 MoveFileEx(file, null, 0x4 /* MOVEFILE_DELAY_UNTIL_REBOOT */);
 
-            foreach (var dir in Directory.EnumerateDirectories(target, "*", SearchOption.AllDirectories))
+            foreach (var dir in Directory.EnumerateDirectories(target, "*", SearchOption.AllDirectories)
+                         .OrderByDescending(d => d.Length))
                 MoveFileEx(dir, null, 0x4);
 
             MoveFileEx(target, null, 0x4);
