@@ -77,7 +77,7 @@ public static class InstallEngine
 
     /// <summary>The conventional folder to install into.</summary>
     public static string DefaultInstallDir { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "PeltaTo", ProductName);
+        Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Publisher, ProductName);
 
     /// <summary>The folder the application stores settings, logs and history in.</summary>
     public static string DataDir { get; } = Path.Combine(

@@ -95,7 +95,7 @@ public partial class SetupWindow : Window
         {
             // Pick a folder and we append our own name, so "C:\Apps" becomes
             // "C:\Apps\QuanoNix" rather than dumping files in the folder.
-            PathBox.Text = System.IO.Path.Combine(dialog.FolderName, "QuanoNix");
+            PathBox.Text = System.IO.Path.Combine(dialog.FolderName, InstallEngine.ProductName);
         }
     }
 
