@@ -41,7 +41,7 @@ public partial class UninstallWindow : Window
             // nothing can become busy.
             return;
         }
-        else if (InstallEngine.InstalledDirectory is null)
+        else if (registered is null)
         {
             // The version line is cleared so that only the found files are described.
             VersionText.Text = "";
